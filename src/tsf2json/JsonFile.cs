@@ -294,7 +294,7 @@ namespace tsf2json
             // Sizes the buffer from the JSON length in bytes times 8; the cast makes files over 2
             // GB overflow int.
             var tsf = new Tsf((int)info.Length * 8, 
-                useLittleEndian ? Tsf.HeaderType.WithHeaderLE : Tsf.HeaderType.WithHeaderBE, true);
+                useLittleEndian ? Tsf.HeaderType.LittleEndian : Tsf.HeaderType.BigEndian, true);
 
             var jObj = JObject.Parse(File.ReadAllText(source));
             var id = (int?)jObj.SelectToken("root.id");
