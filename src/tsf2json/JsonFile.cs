@@ -382,9 +382,9 @@ namespace tsf2json
                                 if (references[j].Val == val)
                                 {
                                     references = references[j].Objects;
-                                    // A null child list stops the walk and yields an empty list.
-                                    // If several siblings share val, the last match wins.
-                                    if (references == null) { break; }
+                                    // Each part descends once, at the first field with this val;
+                                    // a null child list then stops the walk with an empty list.
+                                    break;
                                 }
                             }
                             if (references == null) { break; }
