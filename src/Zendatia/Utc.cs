@@ -179,9 +179,11 @@ namespace Zendatia {
                         }
                     }
                     catch (IOException ex) {
-                        // Only the sharing-violation HRESULT is retried; any other IO error ends
-                        // the loop and the unstored value is still returned.
-                        if (Marshal.GetHRForException(ex) != unchecked((int)0x80070020)) {
+                        // Only a sharing violation is retried: HRESULT 0x80070020 on Windows, 11
+                        // (EWOULDBLOCK) on Linux. Any other IO error ends the loop and the
+                        // unstored value is still returned.
+                        var hr = Marshal.GetHRForException(ex);
+                        if (hr != unchecked((int)0x80070020) && hr != 11) {
                             break;
                         }
                         // Unchecked subtraction gives the right elapsed milliseconds across a
@@ -208,7 +210,8 @@ namespace Zendatia {
                         }
                     }
                     catch (IOException ex) {
-                        if (Marshal.GetHRForException(ex) != unchecked((int)0x80070020)) {
+                        var hr = Marshal.GetHRForException(ex);
+                        if (hr != unchecked((int)0x80070020) && hr != 11) {
                             break;
                         }
                         if (unchecked((uint)Environment.TickCount - ticks) > timeout) {
