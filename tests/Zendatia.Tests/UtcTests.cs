@@ -53,7 +53,7 @@ namespace Zendatia.Tests
         }
 
         [Fact]
-        public void NonceWaitsWhileAnotherHolderHasTheFileLocked()
+        public async Task NonceWaitsWhileAnotherHolderHasTheFileLocked()
         {
             var file = Path.GetTempFileName();
             var stored = Utc.Now.Ticks + 1000;
@@ -62,7 +62,7 @@ namespace Zendatia.Tests
             var release = Task.Delay(300).ContinueWith(_ => holder.Dispose());
 
             var nonce = Utc.GetNonce(file, 5000);
-            release.Wait();
+            await release;
             Assert.Equal(stored + 1, nonce.Ticks);
             Assert.Equal(nonce.Ticks, Stored(file));
             File.Delete(file);
