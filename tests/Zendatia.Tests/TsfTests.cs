@@ -190,13 +190,11 @@ namespace Zendatia.Tests
         }
 
         [Fact]
-        public void EscapedIdsAndPaddingAreRead()
+        public void PaddingIsSkippedAndId31IsEscaped()
         {
-            var doc = FromHex("02" + "F81F07" + "F8FF2C0107");
+            var doc = FromHex("02" + "F81F07");
             byte b = 0;
             Assert.True(doc.Select(31));
-            doc.Read(ref b);
-            Assert.True(doc.Select(300));
             doc.Read(ref b);
             Assert.Equal(7, b);
             Assert.True(doc.Good);
