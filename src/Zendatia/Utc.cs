@@ -203,13 +203,16 @@ namespace Zendatia {
             else {
                 while (true) {
                     try {
-                        // Create truncates, so if another process made the file after the Exists
-                        // check its stored value is replaced without comparison.
-                        using (var fs = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite, FileShare.None)) {
+                        // CreateNew fails if another process made the file after the Exists check;
+                        // the call then starts over and compares with the value stored there.
+                        using (var fs = new FileStream(fileName, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None)) {
                             fs.Write(BitConverter.GetBytes(now), 0, 4);
                         }
                     }
                     catch (IOException ex) {
+                        if (File.Exists(fileName)) {
+                            return GetNonce(fileName, timeout);
+                        }
                         var hr = Marshal.GetHRForException(ex);
                         if (hr != unchecked((int)0x80070020) && hr != 11) {
                             break;

@@ -262,6 +262,13 @@ namespace Zendatia.Tests
             tsf = new Tsf(8, Tsf.HeaderType.LittleEndian);
             Assert.False(tsf.Write(0, (byte)1));
             Assert.True(tsf.Bad);
+
+            // Writes that fill the buffer to its last byte fit.
+            tsf = new Tsf(6, Tsf.HeaderType.LittleEndian);
+            Assert.True(tsf.Write(1, (byte)7));
+            Assert.Equal("01E174730807", Convert.ToHexString(tsf.ToBytes()));
+            tsf = new Tsf(5, Tsf.HeaderType.LittleEndian);
+            Assert.True(tsf.WriteEnd());
         }
     }
 }

@@ -18,8 +18,9 @@ namespace Zendatia.Format
 
         /// <summary>
         /// Returns false only when the file exists but reading raised; a missing file sets
-        /// ErrorMissingFile yet still returns false via the early exit. Read exceptions are
-        /// rethrown after marking ErrorAccessDenied.
+        /// ErrorMissingFile yet still returns false via the early exit. A file too short for the
+        /// bytes checked is Unknown; other read exceptions are rethrown after marking
+        /// ErrorAccessDenied.
         /// </summary>
         public bool Read(string fileName)
         {
@@ -32,6 +33,10 @@ namespace Zendatia.Format
                 file = new FileStream(fileName, FileMode.Open, FileAccess.Read);
                 reader = new BinaryReader(file);
                 DetectedType = Read(reader);
+            }
+            catch (EndOfStreamException)
+            {
+                DetectedType = Type.Unknown;
             }
             catch
             {

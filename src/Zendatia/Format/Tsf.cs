@@ -213,7 +213,7 @@ namespace Zendatia.Format
         bool Write(byte b)
         {
             if (status == Status.Error) return false;
-            if (pos + 1 >= Data.Length)
+            if (pos + 1 > Data.Length)
             {
                 status = Status.Error;
                 return false;
@@ -247,7 +247,7 @@ namespace Zendatia.Format
         bool Write(byte[] src, int srcOffset, int count)
         {
             if (status == Status.Error) return false;
-            if (pos + count >= Data.Length)
+            if (pos + count > Data.Length)
             {
                 status = Status.Error;
                 return false;

@@ -149,9 +149,8 @@ namespace Zendatia.Format {
 
         public override int GetHashCode() {
             if (!IsValid) {
-                // Invalid instances get the reference hash although they all compare equal, so
-                // hash-based lookups may not find them.
-                return base.GetHashCode();
+                // All invalid instances compare equal, so they share one hash.
+                return 0;
             }
             // XOR of the four 32-bit words covers all 16 bytes.
             return BitConverter.ToInt32(uuid, 0)
@@ -209,9 +208,8 @@ namespace Zendatia.Format {
 
         private static bool IsHexString(string s) {
             foreach (char c in s) {
-                // Accepts ASCII digits and A-F or a-f; Char.IsDigit also admits other Unicode
-                // digits, which would then fail in Convert.ToInt16.
-                if (Char.IsDigit(c) == false && !(c >= 0x41 && c <= 0x46) && !(c >= 0x61 && c <= 0x66)) {
+                // Accepts ASCII digits and A-F or a-f only, as Convert.ToInt16 does.
+                if (!(c >= 0x30 && c <= 0x39) && !(c >= 0x41 && c <= 0x46) && !(c >= 0x61 && c <= 0x66)) {
                     return false;
                 }
             }
