@@ -437,7 +437,7 @@ namespace tsf2json
                             sw.WriteLine("[ {");
                             for (int j = 0; j < size; j++)
                             {
-                                JsonFromTsf(nextIndent, objs, tsf, sw);
+                                if (!JsonFromTsf(nextIndent, objs, tsf, sw)) { return false; }
                                 if (j < (size - 1)) { sw.WriteLine(tag + "  }, {"); }
                                 // Moves past the array item just read so the next item becomes
                                 // current.
@@ -452,7 +452,7 @@ namespace tsf2json
                             if (!first) { sw.WriteLine(","); }
                             sw.Write(tag + "\"" + objects[i].Tag + "\": ");
                             sw.WriteLine("{");
-                            JsonFromTsf(nextIndent, objs, tsf, sw);
+                            if (!JsonFromTsf(nextIndent, objs, tsf, sw)) { return false; }
                             sw.Write(tag + "}");
                             tsf.SkipArray();
                             obj = true;
