@@ -12,7 +12,7 @@ namespace tsf2json
 {
     /// <summary>
     /// One field of a record schema: Tag is the JSON key, Val the numeric TSF tag, Objects the
-    /// child fields, reference a dotted path to another type's fields.
+    /// child fields, Reference a dotted path to another type's fields.
     /// </summary>
     class JsonObject
     {
@@ -23,7 +23,7 @@ namespace tsf2json
         public string[] Enum;
         public bool Array;
         public JsonObject[] Objects;
-        public string reference;
+        public string Reference;
 
         public enum ObjectType
         {
@@ -299,7 +299,7 @@ namespace tsf2json
             var jObj = JObject.Parse(File.ReadAllText(source));
             var id = (int?)jObj.SelectToken("root.id");
             var uuid = (string)jObj.SelectToken("root.uuid");
-            var Uuid = new Uuid(uuid);
+            var typeUuid = new Uuid(uuid);
             
             int i;
             for (i = 0; i < Types.Length; i++)
@@ -309,7 +309,7 @@ namespace tsf2json
                 if(id.HasValue) {
                     if(id == Types[i].Id) { break; }
                 } else if(uuid != null) {
-                    if(Uuid == Types[i].Uuid) { break; }
+                    if(typeUuid == Types[i].Uuid) { break; }
                 }
             }
             if(i >= Types.Length) { return false; }
@@ -326,7 +326,7 @@ namespace tsf2json
             {
                 for (int i = 0; i < objs.Length; i++)
                 {
-                    if(objs[i].reference != null) { return true; }
+                    if(objs[i].Reference != null) { return true; }
                     if(HasReference(objs[i].Objects)) { return true; }
                 }
             }
@@ -343,24 +343,24 @@ namespace tsf2json
         {
             // Objects is assumed non-null here; LoadObject always assigns it.
             if(parent[idx].Objects.Length != 0) { return parent[idx].Objects; }
-            if(parent[idx].reference == null) { return parent; }
+            if(parent[idx].Reference == null) { return parent; }
 
             JsonObject[] references = null;
-            var split = parent[idx].reference.Split('.');
+            var split = parent[idx].Reference.Split('.');
             if (split.Length > 0)
             {
-                uint typeid = 0;
-                Uuid typedid = Uuid.Empty;
-                if (split[0].Length < 16) { uint.TryParse(split[0], out typeid); } else { typedid = new Uuid(split[0]); }
+                uint typeId = 0;
+                Uuid typeUuid = Uuid.Empty;
+                if (split[0].Length < 16) { uint.TryParse(split[0], out typeId); } else { typeUuid = new Uuid(split[0]); }
 
                 int i;
                 for (i = 0; i < Types.Length; i++)
                 {
-                    if (typeid != 0)
+                    if (typeId != 0)
                     {
-                        if (Types[i].Id == typeid) { break; }
+                        if (Types[i].Id == typeId) { break; }
                     } else {
-                        if (Types[i].Uuid == typedid) { break; }
+                        if (Types[i].Uuid == typeUuid) { break; }
                     }
                 }
                 if(i < Types.Length)
@@ -404,10 +404,7 @@ namespace tsf2json
             return references;
         }
 
-        private enum Indent
-        {
-            Level = 4
-        }
+        private const int IndentLevel = 4;
 
         /// <summary>
         /// Writes the fields present in tsf as JSON members at the given indent. Commas go before
@@ -416,13 +413,13 @@ namespace tsf2json
         /// </summary>
         private bool JsonFromTsf(int indent, JsonObject[] objects, Tsf tsf, StreamWriter sw)
         {
-            bool sth  = false;
+            bool anyWritten = false;
             bool first = true;
             for (int i = 0; i < objects.Length; i++)
             {
                 string tag = new string(' ', indent);
-                int nextIndent = indent + (int)Indent.Level;
-                bool obj = false;
+                int nextIndent = indent + IndentLevel;
+                bool written = false;
 
                 if (objects[i].Type == JsonObject.ObjectType.Object)
                 {
@@ -444,7 +441,7 @@ namespace tsf2json
                                 tsf.SkipCollection();
                             }
                             sw.Write(tag + "} ]");
-                            obj = true;
+                            written = true;
                         }
                     } else {
                         if (tsf.SelectArray(objects[i].Val))
@@ -455,7 +452,7 @@ namespace tsf2json
                             if (!JsonFromTsf(nextIndent, objs, tsf, sw)) { return false; }
                             sw.Write(tag + "}");
                             tsf.SkipArray();
-                            obj = true;
+                            written = true;
                         }
                     }
                 }
@@ -489,9 +486,9 @@ namespace tsf2json
                                 break;
 
                                 case JsonObject.ObjectType.Integer:
-                                long i2 = 0;
-                                tsf.Read(ref i2);
-                                sw.Write(JsonConvert.ToString(i2));
+                                long integer = 0;
+                                tsf.Read(ref integer);
+                                sw.Write(JsonConvert.ToString(integer));
                                 break;
 
                                 case JsonObject.ObjectType.Float:
@@ -510,17 +507,17 @@ namespace tsf2json
                                 break;
 
                                 case JsonObject.ObjectType.Enum:
-                                uint e2 = 0;
-                                tsf.Read(ref e2);
-                                if (objects[i].Enum == null || e2 >= objects[i].Enum.Length) { return false; }
-                                sw.Write("\"" + objects[i].Enum[e2] + "\"");
+                                uint index = 0;
+                                tsf.Read(ref index);
+                                if (objects[i].Enum == null || index >= objects[i].Enum.Length) { return false; }
+                                sw.Write("\"" + objects[i].Enum[index] + "\"");
                                 break;
 
                                 case JsonObject.ObjectType.String:
                                 {
-                                    byte[] str2 = null;
-                                    tsf.Read(ref str2);
-                                    sw.Write(JsonConvert.ToString(StringHelper.GetString(str2)));
+                                    byte[] str = null;
+                                    tsf.Read(ref str);
+                                    sw.Write(JsonConvert.ToString(StringHelper.GetString(str)));
                                 }
                                 break;
 
@@ -564,10 +561,10 @@ namespace tsf2json
                                 break;
 
                                 case JsonObject.ObjectType.Date:
-                                uint d2 = 0;
-                                tsf.Read(ref d2);
-                                var u2 = new Utc(d2);
-                                sw.Write(JsonConvert.ToString(u2.ToString()));
+                                uint ticks = 0;
+                                tsf.Read(ref ticks);
+                                var utc = new Utc(ticks);
+                                sw.Write(JsonConvert.ToString(utc.ToString()));
                                 break;
 
                                 case JsonObject.ObjectType.ByteString:
@@ -617,16 +614,16 @@ namespace tsf2json
                             if (objects[i].Array) { tsf.SelectNextItem(); }
                         }
                         if(objects[i].Array && objects[i].Type != JsonObject.ObjectType.Flags) { sw.Write(" ]"); }
-                        obj = true;
+                        written = true;
                     }
                 }
-                if (obj) // Something has been written
+                if (written) // Something has been written
                 {
                     first = false;
-                    sth = true;
+                    anyWritten = true;
                 }
             }
-            if (sth) { sw.WriteLine(""); }
+            if (anyWritten) { sw.WriteLine(""); }
             return true;
         }
 
@@ -639,11 +636,11 @@ namespace tsf2json
             var tsf = new Tsf(source);
 
             int id = 0;
-            Uuid typedid = null;
+            Uuid typeUuid = null;
             if (tsf.SelectArray(1))
             {
                 if (tsf.Select(2)) { tsf.Read(ref id); }
-                if (tsf.Select(3)) { tsf.Read(ref typedid); }
+                if (tsf.Select(3)) { tsf.Read(ref typeUuid); }
             }
 
             int i;
@@ -651,7 +648,7 @@ namespace tsf2json
             {
                 // Id 0 and an invalid Uuid never match, so a type needs a usable key.
                 if ((Types[i].Id != 0 && Types[i].Id == id) ||
-                    (Types[i].Uuid != null && Types[i].Uuid.IsValid && Types[i].Uuid == typedid)) { break; }
+                    (Types[i].Uuid != null && Types[i].Uuid.IsValid && Types[i].Uuid == typeUuid)) { break; }
             }
             if (i >= Types.Length) { return false; }
 
@@ -660,7 +657,7 @@ namespace tsf2json
             using(var sw = File.CreateText(dest))
             {
                 sw.WriteLine("{");
-                written = JsonFromTsf((int)Indent.Level, Types[i].Objects, tsf, sw);
+                written = JsonFromTsf(IndentLevel, Types[i].Objects, tsf, sw);
                 sw.WriteLine("}");
             }
             return written;
@@ -712,7 +709,7 @@ namespace tsf2json
             }
             if(tsf.Select(17)) {
                 tsf.Read(ref tag);
-                obj.reference = StringHelper.GetString(tag);
+                obj.Reference = StringHelper.GetString(tag);
             }
 
             // Data and Flags are always handled as arrays, whatever tag 13 said.
