@@ -630,7 +630,7 @@ namespace Zendatia.Format
             {
                 case 1: if (data < -128 || data > 127) goto default; return Write((byte)data);
                 case 2: if (data < -32768 || data > 32767) goto default; return WriteSorted(BitConverter.GetBytes((Int16)data));
-                case 4: if (data < -2147483648 || data > 2147483647) goto default; return WriteSorted(BitConverter.GetBytes((Int32)data));
+                case 4: if (data < Int32.MinValue || data > Int32.MaxValue) goto default; return WriteSorted(BitConverter.GetBytes((Int32)data));
                 case 8: return WriteSorted(BitConverter.GetBytes(data));
                 default:
                     status = Status.Error;
@@ -797,7 +797,7 @@ namespace Zendatia.Format
         }
         public bool WriteVarArray(Int64 data)
         {
-            if (data >= -2147483648 && data <= 2147483647) return WriteVarArray((Int32)data);
+            if (data >= Int32.MinValue && data <= Int32.MaxValue) return WriteVarArray((Int32)data);
             if (!WriteNumber(8)) return false;
             return WriteSorted(BitConverter.GetBytes(data));
         }
@@ -821,7 +821,7 @@ namespace Zendatia.Format
         }
         public bool WriteVarArray(UInt64 data)
         {
-            if (data <= 4294967295) return WriteVarArray((UInt32)data);
+            if (data <= UInt32.MaxValue) return WriteVarArray((UInt32)data);
             if (!WriteNumber(8)) return false;
             return WriteSorted(BitConverter.GetBytes(data));
         }
@@ -1045,7 +1045,6 @@ namespace Zendatia.Format
             Ext = 0;
             dataCount = 0;
 
-            int i;
             while (true)
             {
                 if (!Read(bytes, 0, 1))
@@ -1076,17 +1075,17 @@ namespace Zendatia.Format
                     switch (bytes[0] & 7)
                     {
                         case 0:
-                            if (!IsAvailable(i = dataSize = 1)) goto _Error;
+                            if (!IsAvailable(dataSize = 1)) goto _Error;
                             return Token.Data;
 
                         case 1:
-                            if (!IsAvailable(i = dataSize = 2)) goto _Error;
+                            if (!IsAvailable(dataSize = 2)) goto _Error;
                             return Token.Data;
                         case 2:
-                            if (!IsAvailable(i = dataSize = 4)) goto _Error;
+                            if (!IsAvailable(dataSize = 4)) goto _Error;
                             return Token.Data;
                         case 3:
-                            if (!IsAvailable(i = dataSize = 8)) goto _Error;
+                            if (!IsAvailable(dataSize = 8)) goto _Error;
                             return Token.Data;
                         case 4:
                             if (!GetNumber(ref num)) goto _Error;
@@ -1230,8 +1229,8 @@ namespace Zendatia.Format
         {
             Int64 val = 0;
             if (!Read(ref val)) return false;
-            if (val > 2147483647) return false;
-            if (val < -2147483648) return false;
+            if (val > Int32.MaxValue) return false;
+            if (val < Int32.MinValue) return false;
             data = (Int32)val;
             return true;
         }
@@ -1292,7 +1291,7 @@ namespace Zendatia.Format
         {
             UInt64 val = 0;
             if (!Read(ref val)) return false;
-            if (val > 4294967295) return false;
+            if (val > UInt32.MaxValue) return false;
             data = (UInt32)val;
             return true;
         }
@@ -1419,8 +1418,7 @@ namespace Zendatia.Format
         {
             if (status >= Status.End) return false;
 
-            if (DataCount == 0) { }
-            else
+            if (DataCount != 0)
             {
                 while (SelectNextItem()) SkipData();
             }
@@ -1507,8 +1505,7 @@ namespace Zendatia.Format
         {
             if (status >= Status.End) return 0;
 
-            if (DataCount == 0) { }
-            else
+            if (DataCount != 0)
             {
                 while (SelectNextItem()) SkipData();
             }
@@ -1589,8 +1586,7 @@ namespace Zendatia.Format
         {
             if (status >= Status.End) return false;
 
-            if (DataCount == 0) { }
-            else
+            if (DataCount != 0)
             {
                 while (SelectNextItem()) SkipData();
             }
