@@ -107,10 +107,9 @@ namespace Zendatia {
         /// Return value is always Kind.UTC.
         /// </summary>
         public DateTime ToDateTime() {
-            // The constant is the .NET tick count of 1970-01-01T00:00:00Z, so Ticks 0 maps back to
-            // the epoch.
+            // Ticks 0 maps back to the epoch, 1970-01-01T00:00:00Z.
             return new DateTime(
-                (long)ticks * TimeSpan.TicksPerSecond + 0x89f7ff5f7b58000,
+                (long)ticks * TimeSpan.TicksPerSecond + DateTime.UnixEpoch.Ticks,
                 DateTimeKind.Utc);
         }
 
@@ -154,7 +153,7 @@ namespace Zendatia {
             var now = Utc.Now.Ticks;
             // Start of the retry window; TickCount is cast to uint so the elapsed check keeps
             // working after it wraps negative.
-            var ticks = (uint)Environment.TickCount;
+            var start = (uint)Environment.TickCount;
             if (File.Exists(fileName)) {
                 while (true) {
                     try {
@@ -189,7 +188,7 @@ namespace Zendatia {
                         // Unchecked subtraction gives the right elapsed milliseconds across a
                         // TickCount wrap; once over timeout the value is returned without being
                         // stored.
-                        if (unchecked((uint)Environment.TickCount - ticks) > timeout) {
+                        if (unchecked((uint)Environment.TickCount - start) > timeout) {
                             break;
                         }
                         continue;
@@ -217,7 +216,7 @@ namespace Zendatia {
                         if (hr != unchecked((int)0x80070020) && hr != 11) {
                             break;
                         }
-                        if (unchecked((uint)Environment.TickCount - ticks) > timeout) {
+                        if (unchecked((uint)Environment.TickCount - start) > timeout) {
                             break;
                         }
                         continue;

@@ -99,13 +99,13 @@ namespace Zendatia.Format {
                 return !IsValid;
             }
 
-            Uuid uuid = obj as Uuid;
+            Uuid other = obj as Uuid;
 
-            if ((object)uuid == null) {
+            if ((object)other == null) {
                 return !IsValid;
             }
 
-            return Equals((Uuid)uuid);
+            return Equals(other);
         }
 
         #endregion Method Object::Equals implements IEquatable<Uuid>
@@ -216,9 +216,9 @@ namespace Zendatia.Format {
             return true;
         }
 
-        private static string HexString(byte[] data, int startIndex, int Length) {
+        private static string HexString(byte[] data, int startIndex, int length) {
             string hexString = string.Empty;
-            for (int i = 0; i < Length; i++) {
+            for (int i = 0; i < length; i++) {
                 hexString += data[startIndex + i].ToString("x2");
             }
             return hexString;
